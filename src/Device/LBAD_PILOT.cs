@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 
 
 namespace AuroraLBAD.Device
@@ -13,6 +14,7 @@ namespace AuroraLBAD.Device
 
         private SocketConnConfig config;
         private bool IsSimul;
+        protected Logger Log = new Logger("LBAD_PILOT");
         /// <summary>
         /// Set by the sequence. True means initial ready was completed in auto mode, false means
         /// manual mode.
@@ -147,6 +149,21 @@ namespace AuroraLBAD.Device
         public int SendCellData(string strLotID, string strCellID, int nRecipeID, int nModelID)
         {
             return SendInfoData(strLotID, strCellID, nRecipeID, nModelID);
+        }
+
+        /// <summary>
+        /// LotID, CellID, Recipe No, Model 전송
+        /// </summary>
+        public unsafe int SendInfoData(string strLotID, string strCellID, int nRecipeID, int nModelID)
+        {
+            stSendData stData = new stSendData();
+            stData.nCmd = cmdSendInfo;
+            Encoding.ASCII.GetBytes(strLotID.AsSpan(0, Math.Min(strLotID.Length, 40)), new Span<byte>(stData.chLotID, 40));
+            Encoding.ASCII.GetBytes(strCellID.AsSpan(0, Math.Min(strCellID.Length, 40)), new Span<byte>(stData.chCellID, 40));
+            stData.nRecipeID = (Int16)nRecipeID;
+            stData.nModelID = (Int16)nModelID;
+
+            return Send(StructureAToByte(stData));
         }
         #endregion
 

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace AuroraLBAD.Service
 {
@@ -266,6 +267,17 @@ namespace AuroraLBAD.Service
             return recResultFlag;
         }
         
+        unsafe void MakeInfoData(string lotID, string cellID, int recipeNo, int modelID, out byte[] SendString)
+        {
+            stCellInfoData stData = new stCellInfoData();
+            Encoding.ASCII.GetBytes(lotID.AsSpan(0, Math.Min(lotID.Length, 40)), new Span<byte>(stData.chLotID, 40));
+            Encoding.ASCII.GetBytes(cellID.AsSpan(0, Math.Min(cellID.Length, 40)), new Span<byte>(stData.chCellID, 40));
+            stData.nRecipeID = (Int16)recipeNo;
+            stData.nModelID = (Int16)modelID;
+
+            SendString = StructToBytes(stData);
+        }
+
         public static byte[] StructToBytes<T>(T structure) where T : struct
         {
             // The size comes from the marshaled layout, which can differ from the managed size.
