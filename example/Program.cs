@@ -1,11 +1,14 @@
 // The host's part: starts the inspector stand-in on a loopback port (first argument, default 9100),
-// then drives an LBAD device as the equipment framework would.
+// then drives an LBAD device, StreamLightLBAD and StreamLBADClient as the equipment framework would.
 using System;
 using System.Net;
 using System.Text;
 using System.Threading;
 using Aurora.Api.Devices;
+using Aurora.Util;
 using AuroraLBAD;
+using AuroraLBAD.Service;
+using AuroraLBAD.Services;
 using Stubs;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 9100;
@@ -39,3 +42,23 @@ lbad.SetReadybyAuto(true);
 Console.WriteLine($"GetReadybyAuto: {lbad.GetReadybyAuto()}");
 lbad.Deactivate();
 Console.WriteLine($"Deactivated, connected: {lbad.GetConnected()}");
+
+// The stream service: the inspector stand-in serves the topics and publishes feature data.
+var light = new StreamLightLBAD { _Client = new StreamLightClient("LBAD"), _Sub = new StreamLightSub("LBAD") };
+light.Initialize();
+Console.WriteLine($"StreamLightLBAD SendReadyStatus(Ready_On): {light.SendReadyStatus(StreamLightLBAD.eRequestData.Ready_On)}");
+Console.WriteLine($"StreamLightLBAD SendCellInfo: {light.SendCellInfo("LOT_0001", "CELL_0003", 1, 4680)}");
+Console.WriteLine($"StreamLightLBAD SetWeldTriggerOn: {light.SetWeldTriggerOn()}");
+Console.WriteLine($"StreamLightLBAD SendWeldingStop: {light.SendWeldingStop()}");
+inspector.Judgement = 6000;
+Console.WriteLine($"StreamLightLBAD CheckJudgeComplete: {light.CheckJudgeComplete()}");
+inspector.PublishFeatureData();
+
+var client = new StreamLBADClient("LBAD");
+Console.WriteLine($"StreamLBADClient CheckReadyStatus: {client.CheckReadyStatus()}");
+Console.WriteLine($"StreamLBADClient SendCellID(42): {client.SendCellID(42)}, inspector got {inspector.CellID}");
+Console.WriteLine($"StreamLBADClient SendLotID(7): {client.SendLotID(7)}, inspector got {inspector.LotID}");
+Console.WriteLine($"StreamLBADClient SetWeldTriggerOn: {client.SetWeldTriggerOn()}");
+Console.WriteLine($"StreamLBADClient SendWeldingStop: {client.SendWeldingStop()}");
+inspector.Judgement = 1;
+Console.WriteLine($"StreamLBADClient CheckJudgeComplete: {client.CheckJudgeComplete()}");

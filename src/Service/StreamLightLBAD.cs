@@ -116,6 +116,7 @@ namespace AuroraLBAD.Service
 			_Sub.AddParser(MESSAGE_LBAD_ALIVE, new StreamJsonParser<int>());
 			_Sub.AddParser(MESSAGE_LBAD_FEATURE_DATA, new StreamJsonParser<LBAD_Feature_Data>());
 			_Sub.AddParser(MESSAGE_LBAD_RAW_DATA, new StreamJsonParser<LBAD_Raw_Data>());
+			_Sub.Subscribed += OnSubscribe;
 		}
 
         List<LBAD_Feature_Data> LBADFeatureDataList = new List<LBAD_Feature_Data>();
@@ -157,17 +158,13 @@ namespace AuroraLBAD.Service
 
             byte[] SendString;
             MakeInfoData(lotID, cellID, recipeNo, modelID, out SendString);
-            // The reply is checked as a byte array below, even though this topic registered a
-            // numeric reply parser.
             object reply = _Client.RequestNReply(SendString, MESSAGE_PC_LBAD_CELL_INFO);
 
             if (reply != null)
             {
-                byte[] replyData = reply as byte[];
-                if (replyData != null && replyData.Length > 0)
+                // The numeric reply parser gives the result code.
+                if (reply is int subCode)
                 {
-                    // Only the first byte of the reply is logged as the result code.
-                    int subCode = replyData[0];
                     Log.I("StreamLight " + MESSAGE_PC_LBAD_CELL_INFO + " Reply Result : " + subCode, "SendCellInfo");
                     sw.Stop();
                     Log.I("StreamLight " + MESSAGE_PC_LBAD_CELL_INFO + " Complete time : " + sw.ElapsedMilliseconds, "SendCellInfo");
@@ -180,7 +177,7 @@ namespace AuroraLBAD.Service
                 sw.Stop();
                 return false;
             }
-            // Reached when the reply is not a byte array or is empty; both count as failure.
+            // Reached when the reply is not a number, which counts as failure.
             return false;
         }
 
@@ -313,7 +310,7 @@ namespace AuroraLBAD.Service
                     LBAD_Feature_Data LBADFeatureData = data as LBAD_Feature_Data;
                     Log.I($"StreamLight LBAD Feature Data : " 
                           + $"LotID {LBADFeatureData.LotID}, CellID {LBADFeatureData.CellID}, RecipeID {LBADFeatureData.RecipeID}, ResultFlag {LBADFeatureData.ResultFlag}, "
-                          + $"Avg {LBADFeatureData.Avg}, Min {LBADFeatureData.Min}, Max {LBADFeatureData.Max}, Stddev {LBADFeatureData.Stddev}"
+                          + $"Avg {LBADFeatureData.Avg}, Min {LBADFeatureData.Min}, Max {LBADFeatureData.Max}, Stddev {LBADFeatureData.Stddev}, "
                           + $"RateDifference {LBADFeatureData.RateDifference}, CenterX {LBADFeatureData.CenterX}, CenterY {LBADFeatureData.CenterY}, "
                           + $"Circularity {LBADFeatureData.Circularity}, OuterDiameter {LBADFeatureData.OuterDiameter}"
                           , "OnSubscribe");
