@@ -68,7 +68,7 @@ namespace Stubs
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException) { }
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException) { }
         }
 
         void Serve(TcpClient client)
