@@ -90,15 +90,14 @@ namespace AuroraLBAD
             
             if (!IsActivated)
             {
-                // On this failure path the result is -1, which differs from the 0 returned when no
-                // record has been received yet.
+                // On this failure path the result is -1, as when no record has been received yet.
                 result = -1;
                 return -17000;
             }
             // This is not skipped in simulation. It returns the result flag of the newest received
-            // record, or 0 when none has arrived.
+            // record, or -1 as both result and return code when none has arrived.
             result = _ILBAD.GetResult();
-            return 0;
+            return result == -1 ? -1 : 0;
         }
 
         public int GetResultDataList(out List<LBAD_PILOT.stReceiveData> ResultList)
@@ -109,7 +108,7 @@ namespace AuroraLBAD
                 return -17000;
             }
             // The caller gets the same list the receive handler appends to, so clearing it or
-            // receiving more data changes what the caller holds.
+            // receiving more data changes what the caller holds; lock it while iterating.
             return _ILBAD.GetResultDataList(out ResultList);
         }
 

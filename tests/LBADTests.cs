@@ -78,8 +78,8 @@ namespace AuroraLBAD.Tests
         public unsafe void Results_NewestFlagListAndClear()
         {
             _lbad.Activate(ConfigFor(_inspector.Port));
-            _lbad.GetResult(out short none);
-            Assert.Equal(0, none);
+            Assert.Equal(-1, _lbad.GetResult(out short none));
+            Assert.Equal(-1, none);
 
             _inspector.ResultFlag = 1;
             _lbad.SendCellData("LOT_A", "CELL_A", 3, 1);
@@ -99,12 +99,12 @@ namespace AuroraLBAD.Tests
 
             _lbad.ClearResultDataList();
             Assert.Empty(list);
-            _lbad.GetResult(out result);
-            Assert.Equal(0, result);
+            Assert.Equal(-1, _lbad.GetResult(out result));
+            Assert.Equal(-1, result);
         }
 
         [Fact]
-        public void Results_AFrameUnder258BytesIsDropped()
+        public void Results_FramesSplitOrJoinedByTcpAreEachKept()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -112,18 +112,19 @@ namespace AuroraLBAD.Tests
             using var peer = listener.AcceptTcpClient();
             listener.Stop();
 
-            peer.GetStream().Write(new byte[257]);
+            var frames = new byte[2 * 258];
+            frames[88] = 7;
+            frames[258 + 88] = 8;
+            peer.GetStream().Write(frames, 0, 100);
             Thread.Sleep(200);
-            var frame = new byte[258];
-            frame[88] = 7;
-            peer.GetStream().Write(frame);
-
             _lbad.GetResultDataList(out var list);
-            WaitFor(() => list.Count > 0);
-            Thread.Sleep(100);
-            Assert.Single(list);
+            Assert.Empty(list);
+            peer.GetStream().Write(frames, 100, frames.Length - 100);
+
+            WaitFor(() => list.Count == 2);
+            Assert.Equal(7, list[0].nResultFlag);
             _lbad.GetResult(out short result);
-            Assert.Equal(7, result);
+            Assert.Equal(8, result);
         }
 
         [Fact]

@@ -22,9 +22,13 @@ namespace AuroraLBAD.Device
         private bool IsReadyStatusbyAuto;       //Seq 초기 준비 완료 여부 =true : AutoMode, =false : ManualMode
         /// <summary>
         /// Every received frame is appended here until ClearResultDataList is called. Nothing else
-        /// trims it.
+        /// trims it. Access to it is locked on the list itself.
         /// </summary>
         public List<stReceiveData> lsResultdata;
+        /// <summary>
+        /// Received bytes not yet making a whole 258-byte frame.
+        /// </summary>
+        private List<byte> lsReceiveBuffer = new List<byte>();
 
         #region 송수신 구조체 생성
         /// <summary>
@@ -90,6 +94,8 @@ namespace AuroraLBAD.Device
 
             // A non-socket ConnConfig becomes null here, and Connect receives null.
             config = Config.ConnConfig as SocketConnConfig;
+            // A partial frame left from an earlier connection must not join the new stream.
+            lsReceiveBuffer.Clear();
 
             return Connect(config);
         }
@@ -120,9 +126,8 @@ namespace AuroraLBAD.Device
         /// </summary>
         public short GetResult()
         {
-            // The return code is ignored. With an empty list the default struct gives a result
-            // flag of 0.
-            GetResultData(out stReceiveData ReceiveData);
+            // -1 when no record has been received yet.
+            if (GetResultData(out stReceiveData ReceiveData) != 0) return -1;
 
             return ReceiveData.nResultFlag;
         }
@@ -170,16 +175,21 @@ namespace AuroraLBAD.Device
         protected override void OnReceive(object sender, AsyncSocketReceiveEventArgs e)
         {
             byte[] ReceiveData = e.ReceiveData;
-            // Frames shorter than 258 bytes are dropped silently. Bytes after the first 258 are
-            // discarded, so one receive event yields at most one record.
-            if (ReceiveData == null || ReceiveData.Length < 258) return;
-            byte[] newReceive = new byte[258];
-            // The first 258 bytes are copied so the buffer length equals the packed struct size
-            // that BytesToObject checks.
-            Array.Copy(ReceiveData, newReceive, 258);
+            // TCP may split a frame across reads or join several in one: the bytes are buffered,
+            // each whole 258-byte frame becomes one record and a partial one waits for the rest.
+            if (ReceiveData == null) return;
+            lsReceiveBuffer.AddRange(ReceiveData);
+            while (lsReceiveBuffer.Count >= 258)
+            {
+                byte[] newReceive = new byte[258];
+                // 258 bytes are copied so the buffer length equals the packed struct size
+                // that BytesToObject checks.
+                lsReceiveBuffer.CopyTo(0, newReceive, 0, 258);
+                lsReceiveBuffer.RemoveRange(0, 258);
 
-            stReceiveData recData = BytesToObject(newReceive);
-            lsResultdata.Add(recData);
+                stReceiveData recData = BytesToObject(newReceive);
+                lock (lsResultdata) lsResultdata.Add(recData);
+            }
         }
 
         /// <summary>
@@ -189,18 +199,21 @@ namespace AuroraLBAD.Device
         /// <returns></returns>
         public int GetResultData(out stReceiveData ReceiveData)
         {
-            if (lsResultdata.Count > 0)
+            lock (lsResultdata)
             {
-                // Returns the newest record. Older ones stay in the list.
-                ReceiveData = lsResultdata.Last();
-                return 0;
-            }
-            else
-            {
-                ReceiveData = new stReceiveData();
-                // -1000000 signals an empty list. The out value is still a zeroed struct, so
-                // callers must check the return code.
-                return -1000000;
+                if (lsResultdata.Count > 0)
+                {
+                    // Returns the newest record. Older ones stay in the list.
+                    ReceiveData = lsResultdata.Last();
+                    return 0;
+                }
+                else
+                {
+                    ReceiveData = new stReceiveData();
+                    // -1000000 signals an empty list. The out value is still a zeroed struct, so
+                    // callers must check the return code.
+                    return -1000000;
+                }
             }
         }
 
@@ -211,7 +224,7 @@ namespace AuroraLBAD.Device
         /// <returns></returns>
         public int GetResultDataList(out List<stReceiveData> ResultList)
         {
-            // This is the same list instance, not a copy.
+            // This is the same list instance, not a copy: lock it while iterating.
             ResultList = lsResultdata;
             return 0;
         }
@@ -220,7 +233,7 @@ namespace AuroraLBAD.Device
         {
             if(lsResultdata != null)
             {
-                lsResultdata.Clear();
+                lock (lsResultdata) lsResultdata.Clear();
             }
         }
 
