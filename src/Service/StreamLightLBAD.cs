@@ -1,7 +1,6 @@
 using Aurora.Api;
 using Aurora.Api.Devices;
 using Aurora.Util;
-using AuroraLBAD.Service;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -234,9 +233,6 @@ namespace AuroraLBAD.Service
 
             object reply = _Client.RequestNReply(eRequestData.Judge_Complete, MESSAGE_PC_LBAD_JUDGEMENT_COMPLETE);
 
-            // The default stays NO_RESPONSE unless the reply maps to a defined flag.
-            eJudgeFlag recResultFlag = eJudgeFlag.NO_RESPONSE;
-
             if (reply != null)
             {
                 int subCode = (int)reply;
@@ -244,7 +240,7 @@ namespace AuroraLBAD.Service
 
                 // -1 is also a defined value, so a reply of -1 comes back as NO_RESPONSE, just
                 // like a timeout.
-                if (Enum.IsDefined(typeof(eJudgeFlag), (int)subCode))
+                if (Enum.IsDefined(typeof(eJudgeFlag), subCode))
                 {
                     sw.Stop();
                     Log.I("Stream " + MESSAGE_PC_LBAD_JUDGEMENT_COMPLETE + " Complete time : " + sw.ElapsedMilliseconds, "CheckJudgeComplete");
@@ -261,7 +257,8 @@ namespace AuroraLBAD.Service
                 Log.E("StreamLight PcLBADJudgementComplete reply is null!", "CheckJudgeComplete");
                 sw.Stop();
             }
-            return recResultFlag;
+            // NO_RESPONSE unless the reply maps to a defined flag.
+            return eJudgeFlag.NO_RESPONSE;
         }
         
         unsafe void MakeInfoData(string lotID, string cellID, int recipeNo, int modelID, out byte[] SendString)
@@ -308,7 +305,7 @@ namespace AuroraLBAD.Service
                     // Feature data is only logged, not added to LBADFeatureDataList. A payload
                     // that is not LBAD_Feature_Data throws a null reference on the log line.
                     LBAD_Feature_Data LBADFeatureData = data as LBAD_Feature_Data;
-                    Log.I($"StreamLight LBAD Feature Data : " 
+                    Log.I("StreamLight LBAD Feature Data : " 
                           + $"LotID {LBADFeatureData.LotID}, CellID {LBADFeatureData.CellID}, RecipeID {LBADFeatureData.RecipeID}, ResultFlag {LBADFeatureData.ResultFlag}, "
                           + $"Avg {LBADFeatureData.Avg}, Min {LBADFeatureData.Min}, Max {LBADFeatureData.Max}, Stddev {LBADFeatureData.Stddev}, "
                           + $"RateDifference {LBADFeatureData.RateDifference}, CenterX {LBADFeatureData.CenterX}, CenterY {LBADFeatureData.CenterY}, "
