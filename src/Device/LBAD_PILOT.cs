@@ -168,7 +168,7 @@ namespace AuroraLBAD.Device
             stData.nRecipeID = (Int16)nRecipeID;
             stData.nModelID = (Int16)nModelID;
 
-            return Send(StructureAToByte(stData));
+            return Send(StructureToByte(stData));
         }
         #endregion
 
@@ -238,14 +238,14 @@ namespace AuroraLBAD.Device
         }
 
         #region To Byte New
-        byte[] StructureAToByte(stSendData stA)
+        byte[] StructureToByte(stSendData stData)
         {
             int rawDataSize = Marshal.SizeOf(typeof(stSendData));
             byte[] rawDatas = new byte[rawDataSize];
 
             IntPtr ptr = Marshal.AllocHGlobal(rawDataSize);
             // true tells the marshaler to free prior contents, but the block was just allocated.
-            Marshal.StructureToPtr(stA, ptr, true);
+            Marshal.StructureToPtr(stData, ptr, true);
 
             Marshal.Copy(ptr, rawDatas, 0, rawDataSize);
             Marshal.FreeHGlobal(ptr);
